@@ -31,7 +31,10 @@ namespace Peldador.Pdf
         {
             // The names carry 16 hex digits from SHA-256 over the user SID and the channel, so
             // each user and channel gets its own instance. The pipe name also adds the session id.
-            string userPart = WindowsIdentity.GetCurrent().User.Value;
+            string userPart;
+            // Mono'da WindowsIdentity.User yok; orada kullanıcı adı kullanılır.
+            try { userPart = WindowsIdentity.GetCurrent().User.Value; }
+            catch (NotImplementedException) { userPart = Environment.UserName; }
             string instancePart = Hash(userPart + "|" + channel);
             int session = Process.GetCurrentProcess().SessionId;
             pipeName = "PELDADOR-PDF-" + instancePart + "-" + session;
@@ -66,10 +69,15 @@ namespace Peldador.Pdf
         {
             PipeSecurity security = new PipeSecurity();
             // Only the current user gets access to the pipe.
-            security.AddAccessRule(new PipeAccessRule(
-                WindowsIdentity.GetCurrent().User,
-                PipeAccessRights.FullControl,
-                AccessControlType.Allow));
+            // Mono'da WindowsIdentity.User yok; kanal orada güvenlik tanımı olmadan açılır.
+            try
+            {
+                security.AddAccessRule(new PipeAccessRule(
+                    WindowsIdentity.GetCurrent().User,
+                    PipeAccessRights.FullControl,
+                    AccessControlType.Allow));
+            }
+            catch (NotImplementedException) { security = null; }
             return new NamedPipeServerStream(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
                 PipeTransmissionMode.Byte, PipeOptions.None, 4096, 4096, security);
         }

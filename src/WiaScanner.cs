@@ -51,7 +51,14 @@ namespace Peldador.Pdf
         // Bu bilgisayarda WIA var mı?
         public static bool IsAvailable
         {
-            get { return Type.GetTypeFromProgID("WIA.DeviceManager") != null; }
+            get { return ManagerType() != null; }
+        }
+
+        // Mono'da Type.GetTypeFromProgID yok: orada WIA da yoktur.
+        private static Type ManagerType()
+        {
+            try { return Type.GetTypeFromProgID("WIA.DeviceManager"); }
+            catch (NotImplementedException) { return null; }
         }
 
         public sealed class Page
@@ -94,7 +101,7 @@ namespace Peldador.Pdf
                                    Action<int> pageScanned)
         {
             var result = new Result();
-            Type managerType = Type.GetTypeFromProgID("WIA.DeviceManager");
+            Type managerType = ManagerType();
             if (managerType == null)
             {
                 throw new BridgeException(

@@ -42,6 +42,13 @@ namespace Peldador.Pdf
             // Local\ scopes the mutex to the logon session. The first instance owns it until
             // Dispose.
             mutex = new Mutex(true, "Local\\PELDADOR-PDF-" + instancePart, out created);
+            // Mono'da adlandırılmış mutex süreçler arasında paylaşılmaz: orada ilk örneğin kanalı
+            // yanıt veriyorsa bu açılış ilk değildir.
+            if (created && Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                try { using (NamedPipeClientStream probe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut)) probe.Connect(300); created = false; }
+                catch (Exception) { }
+            }
             IsFirst = created;
         }
 

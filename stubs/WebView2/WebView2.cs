@@ -70,7 +70,7 @@ namespace Microsoft.Web.WebView2.WinForms
                 "--no-sandbox", "--disable-gpu", "--no-first-run", "--disable-background-networking",
                 "--disable-component-update", "--disable-sync",
                 // All frames in one renderer, so one page session sees every request.
-                "--disable-site-isolation-trials", "--disable-features=IsolateOrigins,site-per-process");
+                "--disable-site-isolation-trials", "--disable-features=IsolateOrigins,site-per-process,Translate");
             if (!string.IsNullOrEmpty(environment.Language)) arguments += " --lang=" + environment.Language;
             browser = Process.Start(new ProcessStartInfo(CoreWebView2Environment.Browser, arguments) { UseShellExecute = false });
             var deadline = DateTime.UtcNow.AddSeconds(30);

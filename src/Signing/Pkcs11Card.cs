@@ -99,6 +99,8 @@ namespace Peldador.Pdf.Signing
                             // "tokens".
                             try { info = slot.GetTokenInfo(); }
                             catch { continue; }
+                            // Kurulmamış bir belirteçte oturum açılamaz ve sertifika da yoktur.
+                            if (!info.TokenFlags.TokenInitialized) continue;
                             tokenCount++;
 
                             List<TokenCertificate> certificates = ReadCertificates(slot, modulePath, info);

@@ -23,7 +23,7 @@ namespace Peldador.Pdf.Tests
                 first.FilesReceived += files => { received.Add(files); arrived.Set(); };
                 first.StartServer();
 
-                var exit = TestProgram.Run(TimeSpan.FromSeconds(60), "--kanal=" + channel, "--veri-kok=" + dir, file);
+                var exit = TestProgram.Run(TimeSpan.FromSeconds(60), new[] { "--kanal=" + channel, "--veri-kok=" + dir, file });
 
                 Assert.Equal(0, exit);
                 Assert.True(arrived.Wait(5000));

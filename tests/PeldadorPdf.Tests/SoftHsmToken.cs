@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
@@ -32,7 +31,7 @@ namespace Peldador.Pdf.Tests
             File.WriteAllText(conf, "directories.tokendir = " + Path.Combine(dir, "belirtecler") + "\nobjectstore.backend = file\nlog.level = ERROR\n");
             Environment.SetEnvironmentVariable("SOFTHSM2_CONF", conf);
             Environment.SetEnvironmentVariable("PELDADOR_PDF_PKCS11", Module);
-            Tool("softhsm2-util", "--init-token --free --label PELDADOR-TEST --so-pin 654321 --pin " + Pin);
+            TestProgram.Tool("softhsm2-util", "--init-token --free --label PELDADOR-TEST --so-pin 654321 --pin " + Pin);
 
             var random = new SecureRandom();
             var generator = new RsaKeyPairGenerator();
@@ -43,9 +42,9 @@ namespace Peldador.Pdf.Tests
 
             foreach (var key in new[] { new[] { "01", "rsa:2048", RsaName }, new[] { "02", "EC:prime256v1", EcName } })
             {
-                Tool("pkcs11-tool", "--module " + Module + " --login --pin " + Pin + " --keypairgen --key-type " + key[1] + " --id " + key[0]);
+                TestProgram.Tool("pkcs11-tool", "--module " + Module + " --login --pin " + Pin + " --keypairgen --key-type " + key[1] + " --id " + key[0]);
                 var publicKey = Path.Combine(dir, key[0] + ".pub");
-                Tool("pkcs11-tool", "--module " + Module + " --read-object --type pubkey --id " + key[0] + " -o " + publicKey);
+                TestProgram.Tool("pkcs11-tool", "--module " + Module + " --read-object --type pubkey --id " + key[0] + " -o " + publicKey);
                 Write(dir, Certificate("CN=" + key[2], PublicKeyFactory.CreateKey(File.ReadAllBytes(publicKey)), ca.Private, false, random), key[0]);
             }
         }
@@ -54,7 +53,7 @@ namespace Peldador.Pdf.Tests
         {
             var file = Path.Combine(dir, id + ".der");
             File.WriteAllBytes(file, der);
-            Tool("pkcs11-tool", "--module " + Module + " --login --pin " + Pin + " --write-object " + file + " --type cert --id " + id);
+            TestProgram.Tool("pkcs11-tool", "--module " + Module + " --login --pin " + Pin + " --write-object " + file + " --type cert --id " + id);
         }
 
         private static byte[] Certificate(string subject, AsymmetricKeyParameter publicKey, AsymmetricKeyParameter issuerKey, bool ca, SecureRandom random)
@@ -69,18 +68,6 @@ namespace Peldador.Pdf.Tests
             generator.AddExtension(X509Extensions.BasicConstraints, true, new BasicConstraints(ca));
             generator.AddExtension(X509Extensions.KeyUsage, true, new KeyUsage(ca ? KeyUsage.KeyCertSign : KeyUsage.DigitalSignature | KeyUsage.NonRepudiation));
             return generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", issuerKey, random)).GetEncoded();
-        }
-
-        private static void Tool(string file, string arguments)
-        {
-            var info = new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-            using (var process = Process.Start(info))
-            {
-                var output = process.StandardOutput.ReadToEndAsync();
-                var error = process.StandardError.ReadToEnd();
-                process.WaitForExit();
-                if (process.ExitCode != 0) throw new InvalidOperationException(file + " " + arguments + ": " + output.Result + error);
-            }
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace Peldador.Pdf.Tests
@@ -26,6 +27,20 @@ namespace Peldador.Pdf.Tests
             File.WriteAllText(Path.Combine(dir, "a.pdf"), "");
             File.WriteAllText(Path.Combine(dir, "a (1).pdf"), "");
             Assert.Equal(Path.Combine(dir, "a (2).pdf"), SaveManager.UniquePath(dir, "a.pdf"));
+        }
+
+        [Fact]
+        public void PruneBackupsKeepsTheThirtyNewestByName()
+        {
+            var dir = TestFolder.New();
+            for (int i = 0; i < 32; i++) File.WriteAllText(Path.Combine(dir, "2026" + i.ToString("00") + "_a.pdf"), "");
+            AppPathsForTests.Set("BackupDir", dir);
+
+            SaveManager.PruneBackups();
+
+            var left = Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(n => n, System.StringComparer.Ordinal).ToList();
+            Assert.Equal(30, left.Count);
+            Assert.Equal("202602_a.pdf", left[0]);
         }
     }
 }

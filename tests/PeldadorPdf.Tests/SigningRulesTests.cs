@@ -5,11 +5,7 @@ using System.Threading.Tasks;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Generators;
-using Org.BouncyCastle.Crypto.Operators;
 using Org.BouncyCastle.Math;
-using Org.BouncyCastle.Security;
-using Org.BouncyCastle.X509;
 using Peldador.Pdf.Signing;
 using Xunit;
 
@@ -17,30 +13,11 @@ namespace Peldador.Pdf.Tests
 {
     public class SigningRulesTests
     {
-        private static readonly SecureRandom Random = new SecureRandom();
-        private static readonly AsymmetricCipherKeyPair Keys = NewKeys();
+        private static readonly AsymmetricCipherKeyPair Keys = TestCertificates.RsaKeys(1024);
 
-        private static AsymmetricCipherKeyPair NewKeys()
-        {
-            var generator = new RsaKeyPairGenerator();
-            generator.Init(new KeyGenerationParameters(Random, 1024));
-            return generator.GenerateKeyPair();
-        }
-
-        /// <summary>Self-signed certificate; keyUsage 0 leaves the extension out.</summary>
         private static byte[] Certificate(bool ca, int keyUsage, params KeyPurposeID[] purposes)
         {
-            var generator = new X509V3CertificateGenerator();
-            generator.SetSerialNumber(BigInteger.One);
-            generator.SetIssuerDN(new X509Name("CN=Kural"));
-            generator.SetSubjectDN(new X509Name("CN=Kural"));
-            generator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
-            generator.SetNotAfter(DateTime.UtcNow.AddDays(1));
-            generator.SetPublicKey(Keys.Public);
-            if (ca) generator.AddExtension(X509Extensions.BasicConstraints, true, new BasicConstraints(true));
-            if (keyUsage != 0) generator.AddExtension(X509Extensions.KeyUsage, true, new KeyUsage(keyUsage));
-            if (purposes.Length > 0) generator.AddExtension(X509Extensions.ExtendedKeyUsage, false, new ExtendedKeyUsage(purposes));
-            return generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", Keys.Private, Random)).GetEncoded();
+            return TestCertificates.Make("CN=Kural", "CN=Kural", Keys.Public, Keys.Private, ca, keyUsage, purposes);
         }
 
         [Fact]

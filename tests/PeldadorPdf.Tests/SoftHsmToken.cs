@@ -1,12 +1,7 @@
 using System;
 using System.IO;
 using Org.BouncyCastle.Asn1.X509;
-using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Generators;
-using Org.BouncyCastle.Crypto.Operators;
-using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Security;
-using Org.BouncyCastle.X509;
 
 namespace Peldador.Pdf.Tests
 {
@@ -20,6 +15,7 @@ namespace Peldador.Pdf.Tests
         public const string Pin = "123456";
         public const string RsaName = "PELDADOR TEST RSA";
         public const string EcName = "PELDADOR TEST EC";
+        private const string Issuer = "CN=PELDADOR TEST KOK";
 
         public readonly byte[] CaDer;
 
@@ -33,11 +29,8 @@ namespace Peldador.Pdf.Tests
             Environment.SetEnvironmentVariable("PELDADOR_PDF_PKCS11", Module);
             TestProgram.Tool("softhsm2-util", "--init-token --free --label PELDADOR-TEST --so-pin 654321 --pin " + Pin);
 
-            var random = new SecureRandom();
-            var generator = new RsaKeyPairGenerator();
-            generator.Init(new KeyGenerationParameters(random, 2048));
-            var ca = generator.GenerateKeyPair();
-            CaDer = Certificate("CN=PELDADOR TEST KOK", ca.Public, ca.Private, true, random);
+            var ca = TestCertificates.RsaKeys(2048);
+            CaDer = TestCertificates.Make(Issuer, Issuer, ca.Public, ca.Private, true, KeyUsage.KeyCertSign);
             Write(dir, CaDer, "99");
 
             foreach (var key in new[] { new[] { "01", "rsa:2048", RsaName }, new[] { "02", "EC:prime256v1", EcName } })
@@ -45,7 +38,8 @@ namespace Peldador.Pdf.Tests
                 TestProgram.Tool("pkcs11-tool", "--module " + Module + " --login --pin " + Pin + " --keypairgen --key-type " + key[1] + " --id " + key[0]);
                 var publicKey = Path.Combine(dir, key[0] + ".pub");
                 TestProgram.Tool("pkcs11-tool", "--module " + Module + " --read-object --type pubkey --id " + key[0] + " -o " + publicKey);
-                Write(dir, Certificate("CN=" + key[2], PublicKeyFactory.CreateKey(File.ReadAllBytes(publicKey)), ca.Private, false, random), key[0]);
+                Write(dir, TestCertificates.Make("CN=" + key[2], Issuer, PublicKeyFactory.CreateKey(File.ReadAllBytes(publicKey)), ca.Private,
+                    false, KeyUsage.DigitalSignature | KeyUsage.NonRepudiation), key[0]);
             }
         }
 
@@ -54,20 +48,6 @@ namespace Peldador.Pdf.Tests
             var file = Path.Combine(dir, id + ".der");
             File.WriteAllBytes(file, der);
             TestProgram.Tool("pkcs11-tool", "--module " + Module + " --login --pin " + Pin + " --write-object " + file + " --type cert --id " + id);
-        }
-
-        private static byte[] Certificate(string subject, AsymmetricKeyParameter publicKey, AsymmetricKeyParameter issuerKey, bool ca, SecureRandom random)
-        {
-            var generator = new X509V3CertificateGenerator();
-            generator.SetSerialNumber(BigInteger.ValueOf(random.NextInt() & int.MaxValue).Add(BigInteger.One));
-            generator.SetIssuerDN(new X509Name("CN=PELDADOR TEST KOK"));
-            generator.SetSubjectDN(new X509Name(subject));
-            generator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
-            generator.SetNotAfter(DateTime.UtcNow.AddDays(30));
-            generator.SetPublicKey(publicKey);
-            generator.AddExtension(X509Extensions.BasicConstraints, true, new BasicConstraints(ca));
-            generator.AddExtension(X509Extensions.KeyUsage, true, new KeyUsage(ca ? KeyUsage.KeyCertSign : KeyUsage.DigitalSignature | KeyUsage.NonRepudiation));
-            return generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", issuerKey, random)).GetEncoded();
         }
     }
 }

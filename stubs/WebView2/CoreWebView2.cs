@@ -78,13 +78,15 @@ namespace Microsoft.Web.WebView2.Core
             devTools.EventReceived += (method, session, parameters) => OnUi(() => OnEvent(method, session, parameters));
         }
 
+        private string DownloadFolder { get { return Path.Combine(environment.UserDataFolder, "indirilenler"); } }
+
         internal async Task InitializeAsync()
         {
             await devTools.Call("Target.setDiscoverTargets", new Dictionary<string, object> { { "discover", true } });
             await devTools.Call("Browser.setDownloadBehavior", new Dictionary<string, object>
             {
                 { "behavior", "allowAndName" }, { "eventsEnabled", true },
-                { "downloadPath", Path.Combine(environment.UserDataFolder, "indirilenler") }
+                { "downloadPath", DownloadFolder }
             });
             foreach (var domain in new[] { "Page.enable", "Runtime.enable", "Inspector.enable" }) await Page(domain);
             var all = new Dictionary<string, object> { { "urlPattern", "*" } };
@@ -183,8 +185,11 @@ namespace Microsoft.Web.WebView2.Core
                 case "Browser.downloadWillBegin":
                     var download = new CoreWebView2DownloadStartingEventArgs();
                     DownloadStarting?.Invoke(this, download);
-                    if (download.Cancel)
-                        devTools.Call("Browser.cancelDownload", new Dictionary<string, object> { { "guid", parameters["guid"] } });
+                    if (!download.Cancel) break;
+                    devTools.Call("Browser.cancelDownload", new Dictionary<string, object> { { "guid", parameters["guid"] } });
+                    // A small download may have finished before the cancel arrived.
+                    try { File.Delete(Path.Combine(DownloadFolder, (string)parameters["guid"])); }
+                    catch (IOException) { }
                     break;
                 case "Inspector.targetCrashed":
                     RaiseProcessFailed(CoreWebView2ProcessFailedKind.RenderProcessExited);

@@ -214,8 +214,9 @@ namespace Microsoft.Web.WebView2.Core
             var requestId = (string)paused["requestId"];
             var request = DevToolsConnection.Get<Dictionary<string, object>>(paused, "request");
             var url = (string)request["url"];
-            bool main = DevToolsConnection.Get<string>(paused, "frameId") == targetId;
-            if (DevToolsConnection.Get<string>(paused, "resourceType") == "Document")
+            bool document = DevToolsConnection.Get<string>(paused, "resourceType") == "Document";
+            bool main = document && DevToolsConnection.Get<string>(paused, "frameId") == targetId;
+            if (document)
             {
                 var navigation = new CoreWebView2NavigationStartingEventArgs { Uri = url };
                 (main ? NavigationStarting : FrameNavigationStarting)?.Invoke(this, navigation);
@@ -241,7 +242,7 @@ namespace Microsoft.Web.WebView2.Core
             string folder;
             if (response == null && Uri.TryCreate(url, UriKind.Absolute, out uri) && hostFolders.TryGetValue(uri.Host, out folder))
                 response = FolderFile(folder, Uri.UnescapeDataString(uri.AbsolutePath));
-            if (main && DevToolsConnection.Get<string>(paused, "resourceType") == "Document")
+            if (main)
                 mainDocumentStatus = response == null ? 200 : response.StatusCode;
             if (response == null)
                 Page("Fetch.continueRequest", new Dictionary<string, object> { { "requestId", requestId } });
@@ -265,9 +266,9 @@ namespace Microsoft.Web.WebView2.Core
             if (response.Content != null)
                 using (response.Content) response.Content.CopyTo(body);
             var headers = (response.HeaderText ?? "").Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries)
-                .Where(line => line.IndexOf(':') > 0)
-                .Select(line => new Dictionary<string, object>
-                { { "name", line.Substring(0, line.IndexOf(':')).Trim() }, { "value", line.Substring(line.IndexOf(':') + 1).Trim() } })
+                .Select(line => line.Split(new[] { ':' }, 2))
+                .Where(pair => pair.Length == 2)
+                .Select(pair => new Dictionary<string, object> { { "name", pair[0].Trim() }, { "value", pair[1].Trim() } })
                 .ToList();
             var parameters = new Dictionary<string, object>
             {

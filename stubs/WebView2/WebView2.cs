@@ -2,10 +2,10 @@
 // data folder as an --app window over the control's place on screen, attaches to its page over the
 // DevTools protocol and keeps that window on the control while the form moves. Dispose ends Chromium.
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
-using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;

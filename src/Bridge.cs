@@ -315,9 +315,7 @@ namespace Peldador.Pdf
                 (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp &&
                  uri.Scheme != Uri.UriSchemeMailto && uri.Scheme != "tel"))
                 throw new BridgeException("Bu bağlantı açılamaz.");
-            // The using disposes the process handle. With a null result, as when the shell hands
-            // off to an existing process, it does nothing.
-            using (Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true })) { }
+            Program.OpenLink(uri.AbsoluteUri);
             return null;
         }
 

@@ -365,8 +365,7 @@ namespace Peldador.Pdf
                 && target.Scheme != Uri.UriSchemeMailto) return;
             try
             {
-                using (Process.Start(new ProcessStartInfo(target.AbsoluteUri) { UseShellExecute = true }))
-                { }
+                Program.OpenLink(target.AbsoluteUri);
             }
             catch (Exception error)
             {

@@ -27,6 +27,19 @@ namespace Peldador.Pdf
             }
         }
 
+        /// <summary>Bağlantıyı sistemin varsayılan programıyla açar.</summary>
+        public static void OpenLink(string address)
+        {
+            // Mono 6.6'dan beri Unix'te bağlantı kabukla açılamıyor; orada adres tek argüman olarak
+            // xdg-open'a verilir.
+            var info = Environment.OSVersion.Platform == PlatformID.Unix
+                ? new ProcessStartInfo("xdg-open", "\"" + address + "\"") { UseShellExecute = false }
+                : new ProcessStartInfo(address) { UseShellExecute = true };
+            // The using disposes the process handle. With a null result, as when the shell hands
+            // off to an existing process, it does nothing.
+            using (Process.Start(info)) { }
+        }
+
         [STAThread]
         private static int Main(string[] args)
         {

@@ -61,7 +61,7 @@ namespace Peldador.Pdf
                 {
                     // Shell execute opens the link in the default browser; a failure is only
                     // logged.
-                    Process.Start(new ProcessStartInfo(DownloadLink) { UseShellExecute = true });
+                    Program.OpenLink(DownloadLink);
                 }
                 catch (Exception error)
                 {

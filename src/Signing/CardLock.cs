@@ -17,18 +17,19 @@ namespace Peldador.Pdf.Signing
         public const string MutexName = @"Global\PELDADOR_EIMZA_KART";
         public const string BusyMessage = "E-imza kartı başka bir işlem tarafından kullanılıyor, biraz sonra tekrar deneyin.";
         /// <summary>
-        /// Shared by every caller; SelfTestAsync lowers it to 1.5 s while it runs.
+        /// The wait of every card job; SelfTestAsync gives its busy run its own 1.5 s instead of
+        /// changing this.
         /// </summary>
         public static int WaitMilliseconds = 60000;
 
-        public static Task<T> RunAsync<T>(Func<T> work)
+        public static Task<T> RunAsync<T>(Func<T> work, int? waitMilliseconds = null)
         {
             // Continuations run off the card thread instead of inline in SetResult, so the
             // caller's code never runs on the STA thread.
             TaskCompletionSource<T> completion = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
             Thread thread = new Thread(() =>
             {
-                try { completion.SetResult(RunLocked(work)); }
+                try { completion.SetResult(RunLocked(work, waitMilliseconds ?? WaitMilliseconds)); }
                 catch (Exception ex) { completion.SetException(ex); }
             });
             thread.IsBackground = true;
@@ -53,12 +54,12 @@ namespace Peldador.Pdf.Signing
             return completion.Task;
         }
 
-        static T RunLocked<T>(Func<T> work)
+        static T RunLocked<T>(Func<T> work, int waitMilliseconds)
         {
             using (Mutex mutex = OpenOrCreate())
             {
                 bool acquired;
-                try { acquired = mutex.WaitOne(WaitMilliseconds); }
+                try { acquired = mutex.WaitOne(waitMilliseconds); }
                 catch (AbandonedMutexException) { acquired = true; } // önceki kopya kilidi bırakmadan kapandı
                 if (!acquired) throw new BridgeException(BusyMessage, false);
                 // Released on the thread that acquired it, as Mutex ownership requires.
@@ -91,20 +92,18 @@ namespace Peldador.Pdf.Signing
             holder.Start();
             held.Wait(5000);
 
-            int saved = WaitMilliseconds;
             string busyError = null;
             bool afterFree = false;
             try
             {
                 // This run is expected to time out after 1.5 s with BusyMessage.
-                WaitMilliseconds = 1500;
-                try { await RunAsync(() => 1); }
+                try { await RunAsync(() => 1, 1500); }
                 catch (BridgeException ex) { busyError = ex.Message; }
                 release.Set();
                 holder.Join(5000);
                 afterFree = await RunAsync(() => true);
             }
-            finally { WaitMilliseconds = saved; release.Set(); }
+            finally { release.Set(); }
 
             return new System.Collections.Generic.Dictionary<string, object>
             {

@@ -10,6 +10,11 @@ namespace Peldador.Pdf.Signing
         public static string Ask(System.Windows.Forms.IWin32Window owner, string signerName, string device,
             string recipientNote, string warning)
         {
+            // Controls do not dispose the fonts set on them, so the fonts are disposed here, after
+            // the form.
+            using (var formFont = new Font("Segoe UI", 9.5f))
+            using (var infoFont = new Font("Segoe UI Semibold", 11f))
+            using (var warnFont = warning == null ? null : new Font("Segoe UI Semibold", 9.5f))
             using (var form = new Form())
             using (var info = new Label())
             using (var mode = new Label())
@@ -28,10 +33,10 @@ namespace Peldador.Pdf.Signing
                 form.AutoScaleDimensions = new SizeF(96, 96);
                 // The extra 38 pixels match the shift of y when the warning label is shown.
                 form.ClientSize = new Size(460, warning == null ? 214 : 252);
-                form.Font = new Font("Segoe UI", 9.5f);
+                form.Font = formFont;
 
                 info.Text = signerName ?? "";
-                info.Font = new Font("Segoe UI Semibold", 11f);
+                info.Font = infoFont;
                 info.SetBounds(20, 16, 420, 26);
 
                 mode.Text = (string.IsNullOrEmpty(device) ? "" : "Kart: " + device + "\n") + "Kart PIN'inizi girin. " + recipientNote;
@@ -43,7 +48,7 @@ namespace Peldador.Pdf.Signing
                 {
                     warn.Text = warning;
                     warn.ForeColor = Color.FromArgb(193, 18, 31);
-                    warn.Font = new Font("Segoe UI Semibold", 9.5f);
+                    warn.Font = warnFont;
                     warn.SetBounds(20, y, 420, 36);
                     y += 38;
                 }

@@ -160,7 +160,13 @@ sealed class SigningService
         }
         else
         {
-            cert = await CardLock.RunOnStaAsync<CardCertificate>(() => WindowsStoreCard.Describe(WindowsStoreCard.Find(certId), certId));
+            cert = await CardLock.RunOnStaAsync<CardCertificate>(() =>
+            {
+                using (var found = WindowsStoreCard.Find(certId))
+                {
+                    return WindowsStoreCard.Describe(found, certId);
+                }
+            });
             chain = cert.ChainDer;
         }
 

@@ -3,6 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.OpenSsl;
 using Xunit;
 
 namespace Peldador.Pdf.Tests
@@ -14,12 +18,24 @@ namespace Peldador.Pdf.Tests
         {
             var dir = Path.Combine(home, "sertifika");
             Directory.CreateDirectory(dir);
-            TestProgram.Tool("openssl", "req -x509 -newkey rsa:2048 -nodes -days 30 -subj /CN=PELDADOR-DEPO-TESTI"
-                + " -addext keyUsage=critical,digitalSignature,nonRepudiation -addext basicConstraints=critical,CA:FALSE"
-                + " -keyout " + dir + "/anahtar.pem -out " + dir + "/sertifika.pem");
+            // Mono'nun depodan okuduğu anahtar BTLS'e geçerken D, DP, DQ ya da InverseQ tam uzunlukta değilse
+            // (baştaki bayt sıfırsa) özel anahtar kaybolur; böyle bir anahtar yeniden üretilir.
+            AsymmetricCipherKeyPair keys;
+            RsaPrivateCrtKeyParameters key;
+            do
+            {
+                keys = TestCertificates.RsaKeys(2048);
+                key = (RsaPrivateCrtKeyParameters)keys.Private;
+            }
+            while (key.Exponent.ToByteArrayUnsigned().Length != 256
+                || new[] { key.DP, key.DQ, key.QInv }.Any(part => part.ToByteArrayUnsigned().Length != 128));
+            File.WriteAllBytes(Path.Combine(dir, "sertifika.cer"), TestCertificates.Make("CN=PELDADOR-DEPO-TESTI", "CN=PELDADOR-DEPO-TESTI",
+                keys.Public, keys.Private, false, KeyUsage.DigitalSignature | KeyUsage.NonRepudiation));
+            using (var writer = new StreamWriter(Path.Combine(dir, "anahtar.pem")))
+                new PemWriter(writer).WriteObject(key);
+            TestProgram.Tool("openssl", "x509 -inform DER -in " + dir + "/sertifika.cer -out " + dir + "/sertifika.pem");
             TestProgram.Tool("openssl", "pkcs12 -export -passout pass:deneme -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1"
                 + " -inkey " + dir + "/anahtar.pem -in " + dir + "/sertifika.pem -out " + dir + "/sertifika.pfx");
-            TestProgram.Tool("openssl", "x509 -outform DER -in " + dir + "/sertifika.pem -out " + dir + "/sertifika.cer");
             TestProgram.Tool("certmgr", "-importKey -c -p deneme My " + dir + "/sertifika.pfx", home);
             TestProgram.Tool("certmgr", "-add -c My " + dir + "/sertifika.cer", home);
             return new X509Certificate2(Path.Combine(dir, "sertifika.cer")).Thumbprint;

@@ -160,13 +160,7 @@ sealed class SigningService
         }
         else
         {
-            cert = await CardLock.RunOnStaAsync<CardCertificate>(() =>
-            {
-                using (var found = WindowsStoreCard.Find(certId))
-                {
-                    return WindowsStoreCard.Describe(found, certId);
-                }
-            });
+            cert = await CardLock.RunOnStaAsync<CardCertificate>(() => WindowsStoreCard.Describe(WindowsStoreCard.Find(certId), certId));
             chain = cert.ChainDer;
         }
 

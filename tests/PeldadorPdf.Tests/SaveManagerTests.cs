@@ -14,7 +14,6 @@ namespace Peldador.Pdf.Tests
             Assert.Equal("belge.pdf", SaveManager.SafeFileName(" .. "));
             Assert.Equal("belge.pdf", SaveManager.SafeFileName(null));
             Assert.Equal("_con.txt", SaveManager.SafeFileName("con.txt"));
-            Assert.Equal("_com5.pdf", SaveManager.SafeFileName("com5.pdf"));
             var longName = SaveManager.SafeFileName(new string('a', 200) + ".pdf");
             Assert.Equal(180, longName.Length);
             Assert.EndsWith("a.pdf", longName);

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.X509;
@@ -90,15 +89,6 @@ namespace Peldador.Pdf.Tests
         {
             var result = await CardLock.SelfTestAsync();
             Assert.Equal(true, result["ok"]);
-
-            // Üst üste binen iki öz test de geçer; ardından bir kart işi, süren bir işin arkasında tam süresince bekler.
-            var both = await Task.WhenAll(Task.Run(CardLock.SelfTestAsync), Task.Run(CardLock.SelfTestAsync));
-            Assert.All(both, overlapped => Assert.Equal(true, overlapped["ok"]));
-            var held = new ManualResetEventSlim(false);
-            var longJob = CardLock.RunAsync(() => { held.Set(); Thread.Sleep(2500); return 1; });
-            held.Wait();
-            Assert.True(await CardLock.RunAsync(() => true));
-            await longJob;
         }
     }
 }

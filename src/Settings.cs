@@ -58,7 +58,12 @@ namespace Peldador.Pdf
         {
             try
             {
-                Dictionary<string, object> root = new Dictionary<string, object>();
+                // The file is read again, so keys that other parts read from it, such as
+                // "pkcs11Moduller", are kept; a missing or unreadable file starts empty.
+                Dictionary<string, object> root = null;
+                try { root = Json.ParseObject(File.ReadAllText(AppPaths.SettingsFile, Encoding.UTF8)); }
+                catch { }
+                root = root ?? new Dictionary<string, object>();
                 // Maximized is written only inside the window object, so it is lost when no bounds
                 // are known.
                 if (WindowBounds.HasValue)

@@ -28,6 +28,22 @@ namespace Peldador.Pdf.Tests
         }
 
         [Fact]
+        public void SaveKeepsTheCardModulesNamedInTheFile()
+        {
+            var dir = TestFolder.New();
+            var file = Path.Combine(dir, "ayarlar.json");
+            AppPathsForTests.Set("DataRoot", dir);
+            AppPathsForTests.Set("SettingsFile", file);
+            File.WriteAllText(file, "{\"pkcs11Moduller\":[\"/yok/kart.so\"]}");
+
+            var settings = Settings.Load();
+            settings.WindowBounds = new Rectangle(10, 20, 800, 600);
+            settings.Save();
+            Assert.Equal(new[] { "/yok/kart.so" }, Json.StrList(Json.ParseObject(File.ReadAllText(file)), "pkcs11Moduller"));
+            Assert.Equal(new Rectangle(10, 20, 800, 600), Settings.Load().WindowBounds);
+        }
+
+        [Fact]
         public void IsOnScreenNeedsA200By120Overlap()
         {
             var area = Screen.PrimaryScreen.WorkingArea;

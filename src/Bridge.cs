@@ -347,7 +347,7 @@ namespace Peldador.Pdf
                 { "dataRoot", AppPaths.DataRoot },
                 { "appFolder", AppPaths.AppFolder },
                 { "process64", Environment.Is64BitProcess },
-                { "cardLock", "Global\\PELDADOR_EIMZA_KART" }
+                { "cardLock", Peldador.Pdf.Signing.CardLock.MutexName }
             };
             // Written as UTF-8 without a byte order mark.
             File.WriteAllText(options.TestOutput, Json.Serialize(report), new System.Text.UTF8Encoding(false));

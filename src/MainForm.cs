@@ -49,7 +49,7 @@ namespace Peldador.Pdf
             // left untouched.
             Settings = options.TestMode ? new Settings() : Settings.Load();
 
-            Text = "DALRAREN PDF";
+            Text = Program.ProductName;
             AutoScaleMode = AutoScaleMode.Dpi;
             MinimumSize = new Size(640, 480);
             BackColor = Color.White;
@@ -165,11 +165,11 @@ namespace Peldador.Pdf
 
             // The app's files are served from AppFolder under a virtual host. With DenyCors, other
             // origins cannot read them through CORS.
-            core.SetVirtualHostNameToFolderMapping("uygulama.hukbispdf.local", AppPaths.AppFolder,
+            core.SetVirtualHostNameToFolderMapping(Bridge.AppHost, AppPaths.AppFolder,
                 CoreWebView2HostResourceAccessKind.DenyCors);
             // The file host has no folder mapping. Its requests reach fileServer.Handle only
             // because of this filter.
-            core.AddWebResourceRequestedFilter("https://dosya.hukbispdf.local/*",
+            core.AddWebResourceRequestedFilter("https://" + FileRegistry.Host + "/*",
                 CoreWebView2WebResourceContext.All, CoreWebView2WebResourceRequestSourceKinds.All);
             core.WebResourceRequested += fileServer.Handle;
             core.WebMessageReceived += bridge.OnMessage;
@@ -197,7 +197,7 @@ namespace Peldador.Pdf
             // The flag is set before Navigate and the drain, because DrainIncomingFiles returns
             // early while it is false.
             webViewReady = true;
-            var url = "https://uygulama.hukbispdf.local/index.html";
+            var url = Bridge.AppOrigin + "index.html";
             // Test certificates are joined with commas and escaped into one query value.
             if (options.TestMode)
                 url += "?otomatik=1&sertifika=" + Uri.EscapeDataString(string.Join(",", options.TestCertificates));
@@ -347,7 +347,7 @@ namespace Peldador.Pdf
             // host, the file host, about:, blob: or data:.
             string uri = e.Uri ?? "";
             if (Bridge.IsAppUri(uri)
-                || uri.StartsWith("https://dosya.hukbispdf.local/", StringComparison.OrdinalIgnoreCase)
+                || uri.StartsWith("https://" + FileRegistry.Host + "/", StringComparison.OrdinalIgnoreCase)
                 || uri.StartsWith("about:", StringComparison.OrdinalIgnoreCase)
                 || uri.StartsWith("blob:", StringComparison.OrdinalIgnoreCase)
                 || uri.StartsWith("data:", StringComparison.OrdinalIgnoreCase))

@@ -172,7 +172,7 @@ namespace Peldador.Pdf
                     using (NamedPipeClientStream client = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut))
                     {
                         client.Connect(500);
-                        NativeMethods.AllowSetForegroundWindow(-1);
+                        NativeMethods.AllowSetForegroundWindow(NativeMethods.ASFW_ANY);
                         client.Write(BitConverter.GetBytes(payload.Length), 0, 4);
                         client.Write(payload, 0, payload.Length);
                         client.Flush();

@@ -47,7 +47,7 @@ namespace Peldador.Pdf
             if (loaderError != null)
             {
                 MessageBox.Show("DALRAREN PDF'in görüntüleme bileşeni yüklenemedi.\n\n" + loaderError + "\n\n" +
-                                "Programı yeniden kurmayı deneyin.", "DALRAREN PDF", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                "Programı yeniden kurmayı deneyin.", Program.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
             if (MessageBox.Show(
@@ -55,7 +55,7 @@ namespace Peldador.Pdf
                     "bu bilgisayarda bulunamadı.\n\n" +
                     "Microsoft'un ücretsiz indirme bağlantısı:\n" + DownloadLink + "\n\n" +
                     "İndirme bağlantısı şimdi açılsın mı? Kurulum bittikten sonra DALRAREN PDF'i yeniden açın.",
-                    "DALRAREN PDF", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes)
+                    Program.ProductName, MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes)
             {
                 try
                 {

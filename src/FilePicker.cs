@@ -69,8 +69,8 @@ namespace Peldador.Pdf
         /// </summary>
         private static string Entry(string label, string[] exts)
         {
-            var labelPatterns = string.Join(";", exts.Select(e => "*." + e));
-            return label + " (" + string.Join(", ", exts.Select(e => "*." + e)) + ")|" + labelPatterns;
+            var patterns = string.Join(";", exts.Select(e => "*." + e));
+            return label + " (" + string.Join(", ", exts.Select(e => "*." + e)) + ")|" + patterns;
         }
 
         /// <summary>

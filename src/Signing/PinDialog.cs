@@ -17,7 +17,7 @@ namespace Peldador.Pdf.Signing
             using (var warnFont = warning == null ? null : new Font("Segoe UI Semibold", 9.5f))
             using (var form = new Form())
             using (var info = new Label())
-            using (var mode = new Label())
+            using (var prompt = new Label())
             using (var warn = new Label())
             using (var input = new TextBox())
             using (var ok = new Button())
@@ -39,8 +39,8 @@ namespace Peldador.Pdf.Signing
                 info.Font = infoFont;
                 info.SetBounds(20, 16, 420, 26);
 
-                mode.Text = (string.IsNullOrEmpty(device) ? "" : "Kart: " + device + "\n") + "Kart PIN'inizi girin. " + recipientNote;
-                mode.SetBounds(20, 44, 420, 64);
+                prompt.Text = (string.IsNullOrEmpty(device) ? "" : "Kart: " + device + "\n") + "Kart PIN'inizi girin. " + recipientNote;
+                prompt.SetBounds(20, 44, 420, 64);
 
                 // The input and buttons start here and move down by 38 when a warning is present.
                 int y = 112;
@@ -66,7 +66,7 @@ namespace Peldador.Pdf.Signing
                 cancel.DialogResult = DialogResult.Cancel;
                 cancel.SetBounds(360, y + 46, 80, 32);
 
-                form.Controls.AddRange(new Control[] { info, mode, input, ok, cancel });
+                form.Controls.AddRange(new Control[] { info, prompt, input, ok, cancel });
                 // The warning label is added only when used; the using block disposes it either
                 // way.
                 if (warning != null) form.Controls.Add(warn);

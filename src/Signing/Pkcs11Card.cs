@@ -21,7 +21,7 @@ namespace Peldador.Pdf.Signing
 
         /// <summary>
         /// These file names are looked up only in the Windows system directory; modules elsewhere
-        /// must come from the environment variable or settings.json.
+        /// must come from the environment variable or ayarlar.json.
         /// </summary>
         private static readonly string[] KnownModules =
         {
@@ -29,7 +29,7 @@ namespace Peldador.Pdf.Signing
             "dkck201.dll", "siecap11.dll", "eps2003csp11.dll", "opensc-pkcs11.dll"
         };
 
-        /// <summary>Known modules in the system directory, PELDADOR_PDF_PKCS11 (';') and settings.json "pkcs11Moduller" together.</summary>
+        /// <summary>Known modules in the system directory, PELDADOR_PDF_PKCS11 (';') and ayarlar.json "pkcs11Moduller" together.</summary>
         public static List<string> InstalledModules()
         {
             var found = new List<string>();
@@ -276,17 +276,17 @@ namespace Peldador.Pdf.Signing
                     {
                         IObjectHandle key = FindPrivateKey(session, target.CkaId);
                         var keyType = (CKK)(uint)session.GetAttributeValue(key, new List<CKA> { CKA.CKA_KEY_TYPE })[0].GetValueAsUlong();
-                        bool peculiarPerOperationPin = false;
+                        bool alwaysAuthenticate = false;
                         // A key whose CKA_ALWAYS_AUTHENTICATE cannot be read is treated as not
                         // needing the PIN per operation.
                         try
                         {
                             IObjectAttribute attribute = session.GetAttributeValue(key, new List<CKA> { CKA.CKA_ALWAYS_AUTHENTICATE })[0];
-                            peculiarPerOperationPin = !attribute.CannotBeRead && attribute.GetValueAsBool();
+                            alwaysAuthenticate = !attribute.CannotBeRead && attribute.GetValueAsBool();
                         }
                         catch { }
                         // A key with CKA_ALWAYS_AUTHENTICATE needs the PIN again for each signing operation.
-                        byte[] perOperationPin = peculiarPerOperationPin ? pin : null;
+                        byte[] perOperationPin = alwaysAuthenticate ? pin : null;
 
                         // The callback runs inside this session, so every card signature happens
                         // under the single login above.

@@ -18,7 +18,7 @@ using Org.BouncyCastle.X509;
 
 namespace Peldador.Pdf.Signing
 {
-    /// <summary>The built-in signer is tested within the application. Test keys, a test certificate and a test chain are generated; the raw signature works the same way as on a card, but the key is in memory. <c>selfTest</c> operation.</summary>
+    /// <summary>The built-in signer is tested within the application. Test keys, a test certificate and a test chain are generated; the raw signature works the same way as on a card, but the key is in memory. <c>__imzaOzTesti</c> test command.</summary>
     internal static class SigningSelfTest
     {
         public const string TestContent = "PELDADOR PDF imza testi";

@@ -454,8 +454,8 @@ static class WindowsStoreCard
         return chain;
     }
 
-    /// <summary>Windows'a hangi pencerenin sorac agini soyler: imza PIN/onay penceresi bu pencereye bagli acilir.</summary>
-    const string NcryptParentwindowPropertyName = "HWND Handle";
+    /// <summary>Windows'a hangi pencerenin soracagini soyler: imza PIN/onay penceresi bu pencereye bagli acilir.</summary>
+    const string NcryptWindowHandleProperty = "HWND Handle";
 
     /// <param name="parentWindow">PIN/onay penceresinin bagli acilacagi pencere.</param>
     public static byte[] SignDetachedCms(X509Certificate2 cert, byte[] digest, List<byte[]> chain, IntPtr parentWindow)
@@ -499,7 +499,7 @@ static class WindowsStoreCard
             // The property value is the raw window handle in the process's pointer width: 8 bytes
             // in a 64-bit process, 4 in a 32-bit one, in the machine's byte order.
             byte[] raw = IntPtr.Size == 8 ? BitConverter.GetBytes(parentWindow.ToInt64()) : BitConverter.GetBytes(parentWindow.ToInt32());
-            cng.SetProperty(new CngProperty(NcryptParentwindowPropertyName, raw, CngPropertyOptions.None));
+            cng.SetProperty(new CngProperty(NcryptWindowHandleProperty, raw, CngPropertyOptions.None));
         }
         catch { /* kart deposu bunu desteklemiyorsa eski davranis devam eder */ }
     }

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Web.WebView2.Core;
+using Peldador.Pdf.Signing;
 
 namespace Peldador.Pdf
 {
@@ -40,7 +41,7 @@ namespace Peldador.Pdf
             this.form = form;
             this.options = options;
             saves = new SaveManager(form, files);
-            signing = new Peldador.Pdf.Signing.SigningService(form);
+            signing = new SigningService(form);
         }
 
         internal static bool IsAppUri(string uri)
@@ -198,16 +199,16 @@ namespace Peldador.Pdf
                     case "__testBitti": return FinishTest(args);
                     case "__ikinciOrnek": return await SpawnSecondInstance();
                     case "__imzaOzTesti":
-                        return await Task.Run(() => Peldador.Pdf.Signing.SigningSelfTest.Run());
+                        return await Task.Run(() => SigningSelfTest.Run());
                     case "__yedekler": return Backups();
                     case "__kartKilidiTesti":
-                        return await Peldador.Pdf.Signing.CardLock.SelfTestAsync();
+                        return await CardLock.SelfTestAsync();
                 }
             }
             throw new BridgeException("Desteklenmeyen komut");
         }
 
-        private readonly Peldador.Pdf.Signing.SigningService signing;
+        private readonly SigningService signing;
 
         private Dictionary<string, object> Hello()
         {
@@ -347,7 +348,7 @@ namespace Peldador.Pdf
                 { "dataRoot", AppPaths.DataRoot },
                 { "appFolder", AppPaths.AppFolder },
                 { "process64", Environment.Is64BitProcess },
-                { "cardLock", Peldador.Pdf.Signing.CardLock.MutexName }
+                { "cardLock", CardLock.MutexName }
             };
             // Written as UTF-8 without a byte order mark.
             File.WriteAllText(options.TestOutput, Json.Serialize(report), new System.Text.UTF8Encoding(false));

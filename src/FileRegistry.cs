@@ -70,19 +70,17 @@ namespace Peldador.Pdf
             // than described.
             if (!info.Exists)
                 throw new BridgeException("Dosya bulunamadı veya taşınmış: " + entry.Name);
-            var modified = Json.IsoUtc(info.LastWriteTimeUtc);
-            var size = info.Length;
             return new Dictionary<string, object>
             {
                 { "token", entry.Token },
                 { "name", entry.Name },
-                { "size", size },
+                { "size", info.Length },
                 { "mime", MimeTypes.For(entry.Name) },
                 { "url", Url(entry) },
                 { "canSave", !entry.Temporary && CanWrite(entry.Path) },
                 { "persistentKey", entry.Temporary ? null : entry.Path },
                 { "displayPath", entry.Path },
-                { "modified", modified }
+                { "modified", Json.IsoUtc(info.LastWriteTimeUtc) }
             };
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -205,8 +206,8 @@ namespace Peldador.Pdf
     /// <summary>Gelen dosya listelerini kuyrukta tutar ve her gelişte Arrived olayını bildirir.</summary>
     internal static class IncomingFiles
     {
-        private static readonly System.Collections.Concurrent.ConcurrentQueue<List<string>> Queue
-            = new System.Collections.Concurrent.ConcurrentQueue<List<string>>();
+        private static readonly ConcurrentQueue<List<string>> Queue
+            = new ConcurrentQueue<List<string>>();
 
         public static event Action Arrived;
 

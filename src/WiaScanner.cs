@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Peldador.Pdf
@@ -82,7 +83,7 @@ namespace Peldador.Pdf
             // Continuations run asynchronously so that code awaiting the task never runs inline on
             // the scanner thread when SetResult is called.
             var completion = new TaskCompletionSource<Result>(TaskCreationOptions.RunContinuationsAsynchronously);
-            var thread = new System.Threading.Thread(delegate()
+            var thread = new Thread(delegate()
             {
                 try { completion.SetResult(Scan(dpi, color, feeder, probeOnly, pageScanned)); }
                 catch (Exception ex) { completion.SetException(ex); }
@@ -92,7 +93,7 @@ namespace Peldador.Pdf
             thread.Name = "PELDADOR PDF tarayıcı";
             // WIA COM objects and the device dialog need a single-threaded apartment, and the
             // state must be set before Start.
-            thread.SetApartmentState(System.Threading.ApartmentState.STA);
+            thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             return completion.Task;
         }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
@@ -14,7 +15,7 @@ namespace Peldador.Pdf.Signing
         public const int Port = 5975;
         public static string ExecutablePath
         {
-            get { return Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "Adalet E-imza", "Adalet E-imza.exe"); }
+            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Adalet E-imza", "Adalet E-imza.exe"); }
         }
         public static bool IsInstalled { get { return File.Exists(ExecutablePath); } }
 
@@ -24,7 +25,7 @@ namespace Peldador.Pdf.Signing
             // Null means the port may be used; any returned text is the reason for refusing it.
             List<int> owners;
             try { owners = ListenerOwners(); }
-            catch (System.Exception ex) { return "Windows bağlantı tablosu okunamadı: " + ex.Message; }
+            catch (Exception ex) { return "Windows bağlantı tablosu okunamadı: " + ex.Message; }
             if (owners.Count == 0) return "Adalet E-imza uygulaması çalışmıyor.";
             // Two listening processes on the port make the owner ambiguous, so neither one is
             // used.
@@ -36,13 +37,13 @@ namespace Peldador.Pdf.Signing
                 // bitness boundaries; that ends in a refusal.
                 using (Process p = Process.GetProcessById(owners[0])) path = p.MainModule == null ? "" : p.MainModule.FileName;
             }
-            catch (System.Exception)
+            catch (Exception)
             {
                 return "Adalet E-imza dinleyicisinin sahibi doğrulanamadı.";
             }
             // Both paths are normalized to full form and compared case-insensitively, as Windows
             // paths are.
-            if (!string.Equals(Path.GetFullPath(path), Path.GetFullPath(ExecutablePath), System.StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(Path.GetFullPath(path), Path.GetFullPath(ExecutablePath), StringComparison.OrdinalIgnoreCase))
                 return "5975 portu resmî Adalet E-imza uygulamasına ait değil; güvenlik nedeniyle kullanılmadı.";
             return null;
         }
@@ -72,15 +73,15 @@ namespace Peldador.Pdf.Signing
                 // Disposing releases only this process's handle; the launched app keeps running.
                 using (Process.Start(psi)) { }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Log.Write("Adalet E-imza başlatılamadı: " + ex.Message);
                 return false;
             }
             // Polls every 300 ms for up to 25 s, about 83 checks, until the official app owns the
             // port.
-            System.DateTime until = System.DateTime.UtcNow.AddSeconds(25);
-            while (System.DateTime.UtcNow < until)
+            DateTime until = DateTime.UtcNow.AddSeconds(25);
+            while (DateTime.UtcNow < until)
             {
                 System.Threading.Thread.Sleep(300);
                 if (OwnerProblem() == null) return true;
@@ -146,8 +147,8 @@ namespace Peldador.Pdf.Signing
             // PEM armor and line breaks are removed, so both PEM and bare base64 decode to DER.
             base64 = base64.Replace("-----BEGIN CERTIFICATE-----", "").Replace("-----END CERTIFICATE-----", "")
                 .Replace("\r", "").Replace("\n", "").Trim();
-            try { return System.Convert.FromBase64String(base64); }
-            catch (System.FormatException) { throw new BridgeException("Adalet E-imza sertifikası çözümlenemedi.", false); }
+            try { return Convert.FromBase64String(base64); }
+            catch (FormatException) { throw new BridgeException("Adalet E-imza sertifikası çözümlenemedi.", false); }
         }
 
         // İçerik olarak belgenin özeti gönderilir; imza 125 sn'ye kadar beklenir.
@@ -158,7 +159,7 @@ namespace Peldador.Pdf.Signing
             {
                 { "certificateId", certificateId },
                 { "pin", pin },
-                { "content", System.Convert.ToBase64String(digest) },
+                { "content", Convert.ToBase64String(digest) },
                 { "eypContentList", null }
             });
             Dictionary<string, object> response;
@@ -171,7 +172,7 @@ namespace Peldador.Pdf.Signing
             string signature = Json.Str(record, "signedData") ?? Json.Str(record, "signature");
             if (string.IsNullOrWhiteSpace(signature))
                 throw new BridgeException("Adalet E-imza imza üretmedi: " + MessageOf(response), false);
-            return System.Convert.FromBase64String(signature.Trim());
+            return Convert.FromBase64String(signature.Trim());
         }
 
         // ---- HTTP istemcisi ----
@@ -189,7 +190,7 @@ namespace Peldador.Pdf.Signing
             string outcome = Json.Str(Json.Obj(body, "metadata"), "STATUS");
             // A missing metadata.STATUS is accepted; only a present value other than SUCCESS
             // fails.
-            if (outcome != null && !string.Equals(outcome, "SUCCESS", System.StringComparison.OrdinalIgnoreCase))
+            if (outcome != null && !string.Equals(outcome, "SUCCESS", StringComparison.OrdinalIgnoreCase))
                 throw new BridgeException("Adalet E-imza: " + MessageOf(body), false);
             return body;
         }
@@ -229,7 +230,7 @@ namespace Peldador.Pdf.Signing
                 // ReceiveTimeout applies to each Read, not to the whole response.
                 client.ReceiveTimeout = timeoutMs;
                 client.SendTimeout = 20000;
-                System.IAsyncResult connecting = client.BeginConnect("127.0.0.1", Port, null, null);
+                IAsyncResult connecting = client.BeginConnect("127.0.0.1", Port, null, null);
                 // Connecting is capped at 5 s; a refused connection surfaces from EndConnect as a
                 // SocketException.
                 if (!connecting.AsyncWaitHandle.WaitOne(5000))
@@ -242,7 +243,7 @@ namespace Peldador.Pdf.Signing
                     stream.Flush();
                     // Clears the request bytes, which include the PIN when signing, once they are
                     // sent.
-                    System.Array.Clear(body, 0, body.Length);
+                    Array.Clear(body, 0, body.Length);
                     MemoryStream received = new MemoryStream();
                     byte[] buffer = new byte[16384];
                     try
@@ -250,8 +251,8 @@ namespace Peldador.Pdf.Signing
                         int read;
                         while ((read = stream.Read(buffer, 0, buffer.Length)) > 0) received.Write(buffer, 0, read);
                     }
-                    catch (System.IO.IOException) when (received.Length > 0) { /* uygulama yanıttan sonra bağlantıyı kesebiliyor */ }
-                    catch (System.IO.IOException) { throw new BridgeException("Adalet E-imza zamanında yanıt vermedi.", false); }
+                    catch (IOException) when (received.Length > 0) { /* uygulama yanıttan sonra bağlantıyı kesebiliyor */ }
+                    catch (IOException) { throw new BridgeException("Adalet E-imza zamanında yanıt vermedi.", false); }
                     return ParseResponse(received.ToArray(), out status);
                 }
             }
@@ -263,21 +264,21 @@ namespace Peldador.Pdf.Signing
             int split = IndexOf(raw, new byte[] { 13, 10, 13, 10 }, 0);
             if (split < 0) throw new BridgeException("Adalet E-imza yanıtı okunamadı.", false);
             string head = Encoding.ASCII.GetString(raw, 0, split);
-            string[] lines = head.Split(new[] { "\r\n" }, System.StringSplitOptions.None);
+            string[] lines = head.Split(new[] { "\r\n" }, StringSplitOptions.None);
             string[] statusLine = lines[0].Split(' ');
             // "HTTP/1.1 200 OK" yields 200. A status line with no space gives 0, which Call
             // rejects.
             status = statusLine.Length > 1 ? int.Parse(statusLine[1], CultureInfo.InvariantCulture) : 0;
             bool chunked = false;
             foreach (string line in lines)
-                if (line.StartsWith("Transfer-Encoding:", System.StringComparison.OrdinalIgnoreCase) &&
-                    line.IndexOf("chunked", System.StringComparison.OrdinalIgnoreCase) > 0) chunked = true;
+                if (line.StartsWith("Transfer-Encoding:", StringComparison.OrdinalIgnoreCase) &&
+                    line.IndexOf("chunked", StringComparison.OrdinalIgnoreCase) > 0) chunked = true;
             int start = split + 4;
             byte[] payload;
             if (!chunked)
             {
                 payload = new byte[raw.Length - start];
-                System.Buffer.BlockCopy(raw, start, payload, 0, payload.Length);
+                Buffer.BlockCopy(raw, start, payload, 0, payload.Length);
             }
             else
             {
@@ -290,11 +291,11 @@ namespace Peldador.Pdf.Signing
                     string size = Encoding.ASCII.GetString(raw, position, lineEnd - position).Split(';')[0].Trim();
                     // Chunk sizes are hex with any ";" extension dropped, so "1a;x" is 26 bytes.
                     // After the data, the cursor also skips its trailing CRLF.
-                    int chunk = int.Parse(size, System.Globalization.NumberStyles.HexNumber, CultureInfo.InvariantCulture);
+                    int chunk = int.Parse(size, NumberStyles.HexNumber, CultureInfo.InvariantCulture);
                     // The zero-size chunk ends the body; any trailers after it are ignored.
                     if (chunk == 0) break;
                     // Min keeps a truncated last chunk from reading past the buffer.
-                    assembled.Write(raw, lineEnd + 2, System.Math.Min(chunk, raw.Length - lineEnd - 2));
+                    assembled.Write(raw, lineEnd + 2, Math.Min(chunk, raw.Length - lineEnd - 2));
                     position = lineEnd + 2 + chunk + 2;
                 }
                 payload = assembled.ToArray();
@@ -318,53 +319,53 @@ namespace Peldador.Pdf.Signing
             if (value == null) return null;
             if (value is string)
             {
-                System.DateTimeOffset parsed;
+                DateTimeOffset parsed;
                 // A string with no offset is read as UTC; an unparsable string is returned
                 // unchanged.
-                if (System.DateTimeOffset.TryParse((string)value, CultureInfo.InvariantCulture,
-                        System.Globalization.DateTimeStyles.AssumeUniversal, out parsed)) return Json.IsoUtc(parsed.UtcDateTime);
+                if (DateTimeOffset.TryParse((string)value, CultureInfo.InvariantCulture,
+                        DateTimeStyles.AssumeUniversal, out parsed)) return Json.IsoUtc(parsed.UtcDateTime);
                 return (string)value;
             }
             try
             {
                 // Numbers are Unix epoch milliseconds, so 86400000 gives 1970-01-02 00:00 UTC. A
                 // value that cannot convert is returned as its invariant string.
-                double ms = System.Convert.ToDouble(value, CultureInfo.InvariantCulture);
-                System.DateTime epoch = new System.DateTime(1970, 1, 1, 0, 0, 0, System.DateTimeKind.Utc);
+                double ms = Convert.ToDouble(value, CultureInfo.InvariantCulture);
+                DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
                 return Json.IsoUtc(epoch.AddMilliseconds(ms));
             }
-            catch { return System.Convert.ToString(value, CultureInfo.InvariantCulture); }
+            catch { return Convert.ToString(value, CultureInfo.InvariantCulture); }
         }
 
         // Portu dinleyen süreçler GetExtendedTcpTable ile bulunur.
         static List<int> ListenerOwners()
         {
             int size = 0;
-            uint rc = NativeMethods.GetExtendedTcpTable(System.IntPtr.Zero, ref size, true, NativeMethods.AF_INET, NativeMethods.TCP_TABLE_OWNER_PID_LISTENER, 0);
+            uint rc = NativeMethods.GetExtendedTcpTable(IntPtr.Zero, ref size, true, NativeMethods.AF_INET, NativeMethods.TCP_TABLE_OWNER_PID_LISTENER, 0);
             // The first call only reports the needed size, so its return code is not checked. A
             // size of 4 or less has room for the row count alone.
-            if (size <= 4) throw new System.InvalidOperationException("TCP tablosu boş (" + rc + ").");
-            System.IntPtr buffer = Marshal.AllocHGlobal(size);
+            if (size <= 4) throw new InvalidOperationException("TCP tablosu boş (" + rc + ").");
+            IntPtr buffer = Marshal.AllocHGlobal(size);
             try
             {
                 rc = NativeMethods.GetExtendedTcpTable(buffer, ref size, true, NativeMethods.AF_INET, NativeMethods.TCP_TABLE_OWNER_PID_LISTENER, 0);
-                if (rc != 0) throw new System.InvalidOperationException("TCP tablosu okunamadı (" + rc + ").");
+                if (rc != 0) throw new InvalidOperationException("TCP tablosu okunamadı (" + rc + ").");
                 // The table starts with a 32-bit row count. Rows follow at offset 4, each the size
                 // of MIB_TCPROW_OWNER_PID.
                 int count = Marshal.ReadInt32(buffer);
                 int rowSize = Marshal.SizeOf(typeof(NativeMethods.MIB_TCPROW_OWNER_PID));
-                System.IntPtr cursor = System.IntPtr.Add(buffer, 4);
+                IntPtr cursor = IntPtr.Add(buffer, 4);
                 List<int> owners = new List<int>();
                 for (int i = 0; i < count; i++)
                 {
                     NativeMethods.MIB_TCPROW_OWNER_PID row = (NativeMethods.MIB_TCPROW_OWNER_PID)Marshal.PtrToStructure(cursor, typeof(NativeMethods.MIB_TCPROW_OWNER_PID));
-                    byte[] p = System.BitConverter.GetBytes(row.LocalPort);
+                    byte[] p = BitConverter.GetBytes(row.LocalPort);
                     // LocalPort holds the port in network byte order in its low two bytes. On
                     // little-endian Windows, GetBytes yields them high byte first, so 5975
                     // (0x1757) reads back as (0x17 << 8) + 0x57. A PID listening on several
                     // addresses is counted once.
-                    if ((p[0] << 8) + p[1] == AdaletListener.Port && !owners.Contains((int)row.OwningPid)) owners.Add((int)row.OwningPid);
-                    cursor = System.IntPtr.Add(cursor, rowSize);
+                    if ((p[0] << 8) + p[1] == Port && !owners.Contains((int)row.OwningPid)) owners.Add((int)row.OwningPid);
+                    cursor = IntPtr.Add(cursor, rowSize);
                 }
                 return owners;
             }

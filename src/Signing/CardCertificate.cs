@@ -120,7 +120,7 @@ namespace Peldador.Pdf.Signing
         // yalnız sunucu/kod/zaman damgası/OCSP amaçlı sertifika kabul edilmez.
         public static bool IsSigningCertificate(byte[] der)
         {
-            Org.BouncyCastle.X509.X509Certificate cert;
+            X509Certificate cert;
             try { cert = Parse(der); } catch { return false; }
             // GetBasicConstraints is -1 for end-entity certificates and the path length, 0 or
             // more, for CA certificates.
@@ -134,7 +134,7 @@ namespace Peldador.Pdf.Signing
                 bool nonRepudiationBit = keyUsage.Length > 1 && keyUsage[1];
                 if (!signatureBit && !nonRepudiationBit) return false;
             }
-            System.Collections.Generic.IList<Org.BouncyCastle.Asn1.DerObjectIdentifier> extendedKeyUsage;
+            IList<DerObjectIdentifier> extendedKeyUsage;
             // An unreadable extended key usage extension is treated as absent.
             try { extendedKeyUsage = cert.GetExtendedKeyUsage(); } catch { extendedKeyUsage = null; }
             if (extendedKeyUsage != null && extendedKeyUsage.Count > 0)
@@ -146,7 +146,7 @@ namespace Peldador.Pdf.Signing
                 };
                 // The certificate is rejected only when every listed purpose is excluded, so
                 // serverAuth plus emailProtection still passes.
-                bool onlyExcluded = System.Linq.Enumerable.All(extendedKeyUsage, o => notForDocuments.Contains(o.Id));
+                bool onlyExcluded = extendedKeyUsage.All(o => notForDocuments.Contains(o.Id));
                 if (onlyExcluded) return false;
             }
             return true;

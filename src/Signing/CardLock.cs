@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Threading;
@@ -70,7 +71,7 @@ namespace Peldador.Pdf.Signing
 
         // Kısa zaman aşımıyla: tutucu verilen süre içinde serbest bırakılmıyorsa BusyMessage fırlatılmalı,
         // tutucu bırakınca üçüncü bir çağrı temiz geçmeli.
-        public static async Task<System.Collections.Generic.Dictionary<string, object>> SelfTestAsync()
+        public static async Task<Dictionary<string, object>> SelfTestAsync()
         {
             ManualResetEventSlim held = new ManualResetEventSlim(false);
             ManualResetEventSlim release = new ManualResetEventSlim(false);
@@ -105,7 +106,7 @@ namespace Peldador.Pdf.Signing
             }
             finally { release.Set(); }
 
-            return new System.Collections.Generic.Dictionary<string, object>
+            return new Dictionary<string, object>
             {
                 { "mutex", MutexName },
                 { "mesgulHatasi", busyError },

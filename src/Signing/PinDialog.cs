@@ -7,7 +7,7 @@ namespace Peldador.Pdf.Signing
     internal static class PinDialog
     {
         /// <summary>null = kullanıcı vazgeçti ya da PIN boş bırakıldı.</summary>
-        public static string Ask(System.Windows.Forms.IWin32Window owner, string signerName, string device,
+        public static string Ask(IWin32Window owner, string signerName, string device,
             string recipientNote, string warning)
         {
             // Controls do not dispose the fonts set on them, so the fonts are disposed here, after

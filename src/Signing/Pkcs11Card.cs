@@ -275,7 +275,7 @@ namespace Peldador.Pdf.Signing
                     try
                     {
                         IObjectHandle key = FindPrivateKey(session, target.CkaId);
-                        var keyType = (CKK)(uint)session.GetAttributeValue(key, new List<CKA> { CKA.CKA_KEY_TYPE })[0].GetValueAsUlong();
+                        var keyType = (CKK)session.GetAttributeValue(key, new List<CKA> { CKA.CKA_KEY_TYPE })[0].GetValueAsUlong();
                         bool alwaysAuthenticate = false;
                         // A key whose CKA_ALWAYS_AUTHENTICATE cannot be read is treated as not
                         // needing the PIN per operation.
